@@ -96,7 +96,7 @@ internal static class CamaraVirtual {
                 var entrada = Console.OpenStandardInput(1 << 20);
                 var cuadro = new byte[tamCuadro];
                 var reloj = Stopwatch.StartNew();
-                long paquetes = 0;
+                long cuadrosEnSegundo = 0;
                 long segundoActual = 0;
                 uint secuencia = 0;
                 while (LeerCompleto(entrada, cuadro)) {
@@ -115,14 +115,14 @@ internal static class CamaraVirtual {
                     cabecera[1] = secuencia;
                     cabecera[2] = LISTO;
 
-                    paquetes++;
+                    cuadrosEnSegundo++;
                     // Reports the count when the whole second changes, then resets it.
                     var segundo = reloj.ElapsedMilliseconds / 1000;
                     if (segundo != segundoActual) {
                         segundoActual = segundo;
-                        Console.Out.WriteLine("CUADROS " + paquetes);
+                        Console.Out.WriteLine("CUADROS " + cuadrosEnSegundo);
                         Console.Out.Flush();
-                        paquetes = 0;
+                        cuadrosEnSegundo = 0;
                     }
                 }
 
